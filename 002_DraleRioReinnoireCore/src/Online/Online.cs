@@ -1,5 +1,3 @@
-using DraleRio.Reinnoire.Models.Online;
-
 namespace DraleRio.Reinnoire.Core.Online;
 
 /// <summary>

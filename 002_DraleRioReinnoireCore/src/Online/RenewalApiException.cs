@@ -13,6 +13,10 @@ public sealed class RenewalApiException : Exception
     public string? Code { get; }
     public string? ServerMessage { get; }
 
+    public RenewalApiException(RenewalApiStep step, HttpStatusCode status, string? code, string? serverMessage, string? reason)
+        : base($"{step} failed: {(int)status} {code ?? "-"}")
+        => (Step, Status, Code, ServerMessage, Reason) = (step, status, code, serverMessage, reason);
+
     /// Compare structured fields, not prose.
     public bool Is(string? code, string? reason) => Code == code && Reason == reason;
     /// <summary>

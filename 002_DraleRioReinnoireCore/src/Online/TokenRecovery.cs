@@ -120,7 +120,7 @@ public sealed partial class TokenRecovery
         if (problem != null) return Stop(problem);
         // No problem but no info: the read worked, yet no token was found for the certificate.
         if (info is null) return Stop("recovery.noToken");
-        if (info.SoRisk is SoRetryRisk.Risk or SoRetryRisk.Unavailable)
+        if (info.SoRisk is SoRetryRisk.Final or SoRetryRisk.Locked)
         {
             // Another admin login could cost the token its last attempts: the desk handles
             // it, before anything leaves the machine.
@@ -286,7 +286,7 @@ public sealed partial class TokenRecovery
         if (_soPin == null)
         {
             // Risk is checked again because the token may have changed since StartAsync.
-            if (info.SoRisk is SoRetryRisk.Risk or SoRetryRisk.Unavailable)
+            if (info.SoRisk is SoRetryRisk.Final or SoRetryRisk.Locked)
             {
                 AppLog.Info($"Recovery stopped before the lease: SO retry risk {info.SoRisk}");
                 return await EndAtDeskAsync("SO_RETRY_LIMIT");
@@ -359,7 +359,7 @@ public sealed partial class TokenRecovery
         // admin login could cost the token its last attempts.
         var (info, _) = await InspectAsync(null);
         // An unreadable token is treated like a risky one: no extra admin login is spent.
-        if (info is null || info.SoRisk is SoRetryRisk.Risk or SoRetryRisk.Unavailable)
+        if (info is null || info.SoRisk is SoRetryRisk.Final or SoRetryRisk.Locked)
         {
             AppLog.Info("No try with the candidate: SO retry risk " + (info?.SoRisk.ToString() ?? "unknown"));
             return ("PIN_INCORRECT", "NONE");

@@ -1468,6 +1468,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
     /// Confirms the unchanged case directly; the "Yes" case is an explanation
     /// first, then a deliberate "continue".
     /// </summary>
+    public bool CanConfirmDataAnswer => _dataQuestion is not null && _dataAnswer is not null && !_dataExplaining;
+
     public void ConfirmDataAnswer()
     {
         // CanConfirmDataAnswer decides whether an answer can be confirmed yet.
@@ -2857,7 +2859,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
             // builder wraps file requests.
             var (finished, pem) = await _pin.RunAsync(
                 needsPin,
-                PinRequest.ForRequest(target.DisplayName, _builder.WrapsFileRequests),
+                PinRequest.ForRequest(target.DisplayName, _builder.WrapsFileRequests, online: false),
                 pin => _builder.CreateRequest(target.Source, pin),
                 () =>
                 {

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
-namespace DraleRio.Syvozo.Core.Online;
+namespace DraleRio.Reinnoire.Core.Online;
 
 /// <summary>
 /// Result of verifying the signed CSR.

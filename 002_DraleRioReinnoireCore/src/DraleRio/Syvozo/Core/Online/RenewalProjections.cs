@@ -8,7 +8,7 @@
  */
 using System;
 
-namespace DraleRio.Syvozo.Core.Online;
+namespace DraleRio.Reinnoire.Core.Online;
 
 /// <summary>
 /// Everything the portal needs to render the renewal's screen and gate its

@@ -1,6 +1,8 @@
 // SKELETON - to be replaced
 namespace DraleRio.Reinnoire.Core.Online;
-public sealed class OnlineRenewal
+public sealed class OnlineRenewal(IRenewalApi api, IRenewalRequestBuilder builder, ICertificateInstaller installer,
+                                  ITokenRekey rekey, IWorkRunner runner, IPinPrompt pinPrompt,
+                                  IRenewalOrderMemory? orders = null, IRekeyKeyMemory? keys = null)
 {
     public event Action<OnlinePhase>? PhaseChanged;
     public event Action? TokenWorkStarted;

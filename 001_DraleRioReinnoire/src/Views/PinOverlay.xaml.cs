@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using DraleRio.Reinnoire.Core;
 using DraleRio.Reinnoire.Core.UI;
 using Wpf.Ui.Controls;
 

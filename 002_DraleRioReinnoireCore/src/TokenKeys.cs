@@ -6,6 +6,8 @@
  */
 using System.Diagnostics;
 using System.Formats.Asn1;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CERTENROLLLib;
@@ -165,6 +167,11 @@ public static class TokenKeys
 /// </summary>
 public static class Pkcs11Module
 {
+    // Pkcs11Interop asks for "libdl", which glibc 2.34 and later ship only as libdl.so.2.
+    [ModuleInitializer]
+    internal static void FindLibdl() => NativeLibrary.SetDllImportResolver(typeof(IPkcs11Library).Assembly,
+        (name, _, _) => name == "libdl" && NativeLibrary.TryLoad("libdl.so.2", out var handle) ? handle : IntPtr.Zero);
+
     public static string FilePath =>
         Environment.GetEnvironmentVariable("REINNOIRE_PKCS11_MODULE") is { Length: > 0 } path ? path
             : Path.Combine(Environment.SystemDirectory, "eTPKCS11.dll");
@@ -211,11 +218,12 @@ public static class Pkcs11Module
             : session.GetAttributeValue(match, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? [];
     }
 
-    /// <summary>The first answer a present token's read-only session gives, with the token's serial.</summary>
+    /// <summary>The first answer an initialized present token's read-only session gives, with the token's serial.</summary>
     internal static T? FirstToken<T>(Func<string, ISession, T?> probe) where T : class
     {
         using var library = Load();
-        foreach (var slot in library.GetSlotList(SlotsType.WithTokenPresent))
+        // A token that was never initialized holds nothing and opens no session.
+        foreach (var slot in library.GetSlotList(SlotsType.WithTokenPresent).Where(s => s.GetTokenInfo().TokenFlags.TokenInitialized))
         {
             using var session = slot.OpenSession(SessionType.ReadOnly);
             if (probe(slot.GetTokenInfo().SerialNumber?.Trim() ?? "", session) is { } found)

@@ -127,7 +127,7 @@ public class CX509Enrollment
         using var library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories,
             Environment.GetEnvironmentVariable("REINNOIRE_PKCS11_MODULE") is { Length: > 0 } module ? module
                 : Path.Combine(Environment.SystemDirectory, "eTPKCS11.dll"), AppType.MultiThreaded);
-        foreach (var slot in library.GetSlotList(SlotsType.WithTokenPresent))
+        foreach (var slot in library.GetSlotList(SlotsType.WithTokenPresent).Where(s => s.GetTokenInfo().TokenFlags.TokenInitialized))
         {
             using var session = slot.OpenSession(SessionType.ReadWrite);
             var a = session.Factories.ObjectAttributeFactory;

@@ -48,7 +48,7 @@ namespace DraleRio.RenewalServer
                 kestrel.Listen(IPAddress.Loopback, settings.HttpsPort, listen => listen.UseHttps(PageCertificate(service)));
             });
             var app = builder.Build();
-            string Pages() => app.Urls.First(u => u.StartsWith("https:")).Replace("127.0.0.1", "localhost");
+            string Pages() => $"https://localhost:{new Uri(app.Urls.First(u => u.StartsWith("https:"))).Port}";
 
             app.MapPost("/oauth2/token", (HttpRequest request) =>
             {
@@ -159,11 +159,11 @@ namespace DraleRio.RenewalServer
                 !service.Orders.TryGetValue(id, out var order) ? (null, Error(404, "not_found", "No such renewal."))
                 : order.Session != request.Headers["X-Renewal-Session"] ? (null, Error(401, "session_invalid", "The session does not match."))
                 : (order, null);
+            bool Known(string code) => string.Equals(code, settings.Promo.Code, StringComparison.OrdinalIgnoreCase);
             object Quote(Period period, string code)
             {
                 if (!period.HolderPays) return new { valid = false, code, reason = "NOT_HOLDER_PAID" };
-                if (!string.Equals(code, settings.Promo.Code, StringComparison.OrdinalIgnoreCase))
-                    return new { valid = false, code, reason = "UNKNOWN" };
+                if (!Known(code)) return new { valid = false, code, reason = "UNKNOWN" };
                 var discount = Math.Round(period.Price * settings.Promo.Percent / 100, 2);
                 return new
                 {
@@ -224,7 +224,7 @@ namespace DraleRio.RenewalServer
                 if (period.HolderPays && string.IsNullOrWhiteSpace(billing?["name"]?.GetValue<string>()))
                     return Error(400, "billing_invalid", "The invoice needs a name.");
                 var promo = body.TryGetProperty("promoCode", out var code) ? code.GetString() : null;
-                if (promo is not null && Quote(period, promo) is { } quote && JsonSerializer.SerializeToElement(quote).GetProperty("valid").GetBoolean() is false)
+                if (promo is not null && !(period.HolderPays && Known(promo)))
                     return Error(400, "promo_not_applicable", "The code does not apply.");
                 var order = new Order(Guid.NewGuid().ToString(), certificate, Convert.FromBase64String(body.GetProperty("csr").GetString()!), period)
                 {
@@ -238,11 +238,12 @@ namespace DraleRio.RenewalServer
             });
 
             group.MapGet("/{id}", (string id, HttpRequest request) =>
-                Find(id, request) is (Order order, null) ? Results.Json(Status(order)) : Find(id, request).Item2!);
+                Find(id, request) is var (order, refused) && refused is null ? Results.Json(Status(order!)) : refused!);
 
             group.MapGet("/{id}/actions", (string id, HttpRequest request) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 var expires = DateTimeOffset.UtcNow.AddHours(1).ToString("O");
                 return Results.Json(new
                 {
@@ -253,7 +254,8 @@ namespace DraleRio.RenewalServer
 
             group.MapGet("/{id}/billing", (string id, HttpRequest request) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 var result = order.Billing?.DeepClone().AsObject() ?? [];
                 result["editable"] = order.Period.HolderPays && !order.Paid;
                 result["notEditableReason"] = order.Paid ? "PAID" : null;
@@ -262,7 +264,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPut("/{id}/billing", (string id, HttpRequest request, JsonObject body) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 if (body["version"]?.GetValue<long>() != order.Version) return Error(409, "conflict", "The order changed meanwhile.");
                 if (!order.Period.HolderPays || order.Paid) return Error(409, "wrong_state", "The invoice can no longer change.");
                 body.Remove("version");
@@ -274,7 +277,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPost("/{id}/rekey-authorizations", (string id, HttpRequest request) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 if (RenewalService.Stage(order) != "AWAITING_REKEY") return Error(409, "wrong_state", "No new key is asked for.");
                 order.RekeyChallenge = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 var key = new { algorithm = "RSA", bits = settings.MinimumKeyBits };
@@ -287,7 +291,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPost("/{id}/rekey-csr", (string id, HttpRequest request, JsonElement body) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 if (RenewalService.Stage(order) != "AWAITING_REKEY" || order.RekeyChallenge is null)
                     return Error(409, "wrong_state", "No new key is asked for.");
                 var csr = Convert.FromBase64String(body.GetProperty("csr").GetString()!);
@@ -315,14 +320,16 @@ namespace DraleRio.RenewalServer
 
             group.MapGet("/{id}/certificate", (string id, HttpRequest request) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 service.Advance(order);
                 return order.Issued is { } issued ? Results.Bytes(issued, "application/pkix-cert") : Error(409, "wrong_state", "Not issued yet.");
             });
 
             group.MapPost("/{id}/installation-acknowledgement", (string id, HttpRequest request) =>
             {
-                if (Find(id, request) is not (Order order, null)) return Find(id, request).Item2!;
+                var (order, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 if (order.Issued is null) return Error(409, "wrong_state", "Not issued yet.");
                 if (!order.Installed && service.SerialOf(order.Certificate) is { } serial)
                     service.Register(X509CertificateLoader.LoadCertificate(order.Issued), serial);
@@ -359,13 +366,14 @@ namespace DraleRio.RenewalServer
             });
 
             group.MapGet("/{id}", (string id, HttpRequest request) =>
-                Find(id, request) is (RecoveryCase c, null)
-                    ? Results.Json(new { state = c.State, contacts = shown, codesSent = c.Codes.Keys, codesVerified = c.Verified, failureReason = c.FailureReason })
-                    : Find(id, request).Item2!);
+                Find(id, request) is var (c, refused) && refused is null
+                    ? Results.Json(new { state = c!.State, contacts = shown, codesSent = c.Codes.Keys, codesVerified = c.Verified, failureReason = c.FailureReason })
+                    : refused!);
 
             group.MapPost("/{id}/codes", (string id, HttpRequest request, JsonElement body) =>
             {
-                if (Find(id, request) is not (RecoveryCase c, null)) return Find(id, request).Item2!;
+                var (c, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 var channel = body.GetProperty("channel").GetString();
                 if (contacts.FirstOrDefault(k => k.channel == channel) is not { } contact) return Error(400, "channel_unavailable", "No such channel.");
                 c.Codes[contact.channel] = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
@@ -375,7 +383,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPost("/{id}/codes/verification", (string id, HttpRequest request, JsonElement body) =>
             {
-                if (Find(id, request) is not (RecoveryCase c, null)) return Find(id, request).Item2!;
+                var (c, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 var channel = body.GetProperty("channel").GetString()!;
                 if (!c.Codes.TryGetValue(channel, out var code) || code != body.GetProperty("code").GetString())
                     return Error(400, "code_incorrect", "The code is not the one sent.");
@@ -386,7 +395,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPost("/{id}/admin-pin-lease", (string id, HttpRequest request) =>
             {
-                if (Find(id, request) is not (RecoveryCase c, null)) return Find(id, request).Item2!;
+                var (c, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 if (c.State is not ("IDENTIFIED" or "ADMIN_PIN_LEASED")) return Error(409, "wrong_state", "The holder is not identified.");
                 var reused = c.PendingAdminPin is not null;
                 c.PendingAdminPin ??= RandomNumberGenerator.GetString("0123456789", 16);
@@ -400,7 +410,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPost("/{id}/admin-pin-lease/result", (string id, HttpRequest request, JsonElement body) =>
             {
-                if (Find(id, request) is not (RecoveryCase c, null)) return Find(id, request).Item2!;
+                var (c, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 if (c.LeaseId != body.GetProperty("leaseId").GetString()) return Error(409, "conflict", "Another lease is current.");
                 var outcome = body.GetProperty("outcome").GetString();
                 if (outcome == "SUCCEEDED") service.SetAdminPin(c.Serial, c.PendingAdminPin!);
@@ -410,7 +421,8 @@ namespace DraleRio.RenewalServer
 
             group.MapPost("/{id}/completion", (string id, HttpRequest request, JsonElement body) =>
             {
-                if (Find(id, request) is not (RecoveryCase c, null)) return Find(id, request).Item2!;
+                var (c, refused) = Find(id, request);
+                if (refused is not null) return refused;
                 var reset = body.GetProperty("outcome").GetString() == "USER_PIN_RESET";
                 c.State = reset ? "COMPLETED" : "FAILED";
                 c.FailureReason = reset ? null : body.TryGetProperty("reason", out var reason) ? reason.GetString() : null;

@@ -48,7 +48,8 @@ public partial class App : Application
             online: online, links: new ShellLinkOpener(), safeNetHealth: SafeNetClient.Check,
             recovery: new TokenRecovery(api, new Pkcs11TokenAdmin(), runner),
             safeNetInstaller: new SafeNetInstaller(), oldCertificates: new JsonOldCertificateMemory(),
-            updateGate: gate);
+            updateGate: gate)
+        { BillingSummaryFirst = true, PromoOffered = true };
         window = new MainWindow(vm, _updater);
         MainWindow = window;
         window.Show();

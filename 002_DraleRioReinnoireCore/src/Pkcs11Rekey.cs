@@ -76,6 +76,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
             // The return value only exists to fit the generic helper.
             return true;
         });
+        AddToStore(issuedDer);
     }
     /// <summary>
     /// Removes only an RSA pair that carries no certificate, matches the predecessor's

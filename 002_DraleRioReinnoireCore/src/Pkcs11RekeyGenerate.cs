@@ -21,6 +21,14 @@ public sealed partial class Pkcs11Rekey
         using var certificate = X509CertificateLoader.LoadCertificate(certificateDer);
         Install(session, certificate, certificateDer, ModulusAndExponent(certificate));
     }
+
+    /// <summary>Adds the certificate to the user's MY store, beside its copy on the token.</summary>
+    internal static void AddToStore(byte[] certificateDer)
+    {
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(X509CertificateLoader.LoadCertificate(certificateDer));
+    }
 }
 
 public sealed partial class CertificateInstaller
@@ -29,9 +37,7 @@ public sealed partial class CertificateInstaller
     {
         var key = provider ?? throw new InvalidOperationException(Localizer.L("error.noPrivateKey"));
         TokenKeys.OnKey(key, pin, (session, _) => { Pkcs11Rekey.Install(session, certificateDer); return true; });
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(X509CertificateLoader.LoadCertificate(certificateDer));
+        Pkcs11Rekey.AddToStore(certificateDer);
         AppLog.Info($"Installed the certificate on '{key.ProviderName}' and in the store");
     }
 }

@@ -32,6 +32,7 @@ public sealed class LocalRenewalService : IAsyncDisposable, ILinkOpener
         Server = RenewalServer.RenewalServer.Build(new ServerSettings
         {
             HttpPort = 0, HttpsPort = 0, DataFolder = Path.Combine(Token.Folder, "server"), MinimumKeyBits = minimumKeyBits,
+            Phone = "+40700000001", Email = "ana@example.com",
             Periods =
             [
                 new() { ProductId = "renew-12", Name = "1 year", ValidityMonths = 12, Price = 100, Currency = "RON", Default = true },

@@ -243,7 +243,7 @@ namespace DraleRio.RenewalServer
             group.MapGet("/{id}/actions", (string id, HttpRequest request) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 var expires = DateTimeOffset.UtcNow.AddHours(1).ToString("O");
                 return Results.Json(new
                 {
@@ -255,7 +255,7 @@ namespace DraleRio.RenewalServer
             group.MapGet("/{id}/billing", (string id, HttpRequest request) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 var result = order.Billing?.DeepClone().AsObject() ?? [];
                 result["editable"] = order.Period.HolderPays && !order.Paid;
                 result["notEditableReason"] = order.Paid ? "PAID" : null;
@@ -265,7 +265,7 @@ namespace DraleRio.RenewalServer
             group.MapPut("/{id}/billing", (string id, HttpRequest request, JsonObject body) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 if (body["version"]?.GetValue<long>() != order.Version) return Error(409, "conflict", "The order changed meanwhile.");
                 if (!order.Period.HolderPays || order.Paid) return Error(409, "wrong_state", "The invoice can no longer change.");
                 body.Remove("version");
@@ -278,7 +278,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/rekey-authorizations", (string id, HttpRequest request) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 if (RenewalService.Stage(order) != "AWAITING_REKEY") return Error(409, "wrong_state", "No new key is asked for.");
                 order.RekeyChallenge = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 var key = new { algorithm = "RSA", bits = settings.MinimumKeyBits };
@@ -292,7 +292,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/rekey-csr", (string id, HttpRequest request, JsonElement body) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 if (RenewalService.Stage(order) != "AWAITING_REKEY" || order.RekeyChallenge is null)
                     return Error(409, "wrong_state", "No new key is asked for.");
                 var csr = Convert.FromBase64String(body.GetProperty("csr").GetString()!);
@@ -321,7 +321,7 @@ namespace DraleRio.RenewalServer
             group.MapGet("/{id}/certificate", (string id, HttpRequest request) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 service.Advance(order);
                 return order.Issued is { } issued ? Results.Bytes(issued, "application/pkix-cert") : Error(409, "wrong_state", "Not issued yet.");
             });
@@ -329,7 +329,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/installation-acknowledgement", (string id, HttpRequest request) =>
             {
                 var (order, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (order is null) return refused!;
                 if (order.Issued is null) return Error(409, "wrong_state", "Not issued yet.");
                 if (!order.Installed && service.SerialOf(order.Certificate) is { } serial)
                     service.Register(X509CertificateLoader.LoadCertificate(order.Issued), serial);
@@ -373,7 +373,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/codes", (string id, HttpRequest request, JsonElement body) =>
             {
                 var (c, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (c is null) return refused!;
                 var channel = body.GetProperty("channel").GetString();
                 if (contacts.FirstOrDefault(k => k.channel == channel) is not { } contact) return Error(400, "channel_unavailable", "No such channel.");
                 c.Codes[contact.channel] = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
@@ -384,7 +384,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/codes/verification", (string id, HttpRequest request, JsonElement body) =>
             {
                 var (c, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (c is null) return refused!;
                 var channel = body.GetProperty("channel").GetString()!;
                 if (!c.Codes.TryGetValue(channel, out var code) || code != body.GetProperty("code").GetString())
                     return Error(400, "code_incorrect", "The code is not the one sent.");
@@ -396,7 +396,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/admin-pin-lease", (string id, HttpRequest request) =>
             {
                 var (c, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (c is null) return refused!;
                 if (c.State is not ("IDENTIFIED" or "ADMIN_PIN_LEASED")) return Error(409, "wrong_state", "The holder is not identified.");
                 var reused = c.PendingAdminPin is not null;
                 c.PendingAdminPin ??= RandomNumberGenerator.GetString("0123456789", 16);
@@ -411,7 +411,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/admin-pin-lease/result", (string id, HttpRequest request, JsonElement body) =>
             {
                 var (c, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (c is null) return refused!;
                 if (c.LeaseId != body.GetProperty("leaseId").GetString()) return Error(409, "conflict", "Another lease is current.");
                 var outcome = body.GetProperty("outcome").GetString();
                 if (outcome == "SUCCEEDED") service.SetAdminPin(c.Serial, c.PendingAdminPin!);
@@ -422,7 +422,7 @@ namespace DraleRio.RenewalServer
             group.MapPost("/{id}/completion", (string id, HttpRequest request, JsonElement body) =>
             {
                 var (c, refused) = Find(id, request);
-                if (refused is not null) return refused;
+                if (c is null) return refused!;
                 var reset = body.GetProperty("outcome").GetString() == "USER_PIN_RESET";
                 c.State = reset ? "COMPLETED" : "FAILED";
                 c.FailureReason = reset ? null : body.TryGetProperty("reason", out var reason) ? reason.GetString() : null;

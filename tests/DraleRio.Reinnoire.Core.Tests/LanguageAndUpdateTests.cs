@@ -37,7 +37,7 @@ public sealed class LanguageTests
 
 public sealed class UpdateGateTests
 {
-    private static string Appcast(string minimum) => $"""
+    internal static string Appcast(string minimum) => $"""
         <rss version="2.0" xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle">
           <channel><item>
             <title>Version 2.6.0</title>

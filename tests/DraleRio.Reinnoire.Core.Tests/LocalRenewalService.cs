@@ -23,6 +23,7 @@ public sealed class LocalRenewalService : IAsyncDisposable, ILinkOpener
     public MainViewModel Main { get; private set; } = null!;
     public PinAnswers Pins { get; }
     public List<string> Opened { get; } = [];
+    public UpdateGate Gate { get; } = new(new Version(2, 4, 1));
     /// <summary>Trusts the pages' certificate, which the replacement's CA issued.</summary>
     public HttpClient Browser { get; }
 
@@ -57,7 +58,7 @@ public sealed class LocalRenewalService : IAsyncDisposable, ILinkOpener
             new JsonRenewalOrderMemory(Path.Combine(local.Token.Folder, "orders.json")),
             new JsonRekeyKeyMemory(Path.Combine(local.Token.Folder, "keys.json")));
         local.Main = new MainViewModel(new CertificateStore(), builder, installer, runner, local.Pins, online: online, links: local,
-            recovery: new TokenRecovery(api, new Pkcs11TokenAdmin(), runner))
+            recovery: new TokenRecovery(api, new Pkcs11TokenAdmin(), runner), updateGate: local.Gate)
         { BillingSummaryFirst = true, PromoOffered = true };
         await local.Main.RefreshAsync();
         return local;

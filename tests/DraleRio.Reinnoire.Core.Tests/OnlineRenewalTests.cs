@@ -149,5 +149,12 @@ public sealed class OnlineRenewalTests
             Assert.Equal((StatusKind.Error, Localizer.L("online.updateRequired")), (local.Main.StatusKind, local.Main.StatusMessage));
             Assert.Empty(local.Service.Challenges);
         }
+        // An update the feed requires stops the renewal before it reaches the service.
+        await using (var local = await LocalRenewalService.StartAsync())
+        {
+            local.Gate.ApplyAppcast(UpdateGateTests.Appcast("2.5"));
+            Assert.True(local.Main.RenewOnlineAsync().IsCompleted);
+            Assert.Empty(local.Service.Challenges);
+        }
     }
 }

@@ -27,6 +27,9 @@ public sealed class RecoveryTests
             await recovery.VerifyCodeAsync();
         }
         Assert.True(recovery.IsChoosingPin, recovery.Message);
+        (recovery.NewPin, recovery.RepeatPin) = ("abc", "abc");
+        await recovery.ResetPasswordAsync();
+        Assert.Equal(Localizer.L("recovery.pin.tooShort", 4), recovery.Message);
         (recovery.NewPin, recovery.RepeatPin) = ("Ab1!xyz", "Ab1!xyz");
         await recovery.ResetPasswordAsync();
         Assert.True(recovery.IsFinished, recovery.Message);

@@ -5,6 +5,8 @@
  * Pkcs11Rekey and the remembered orders and keys (kept in the token's folder), and TokenRecovery
  * with Pkcs11TokenAdmin. Links are recorded instead of opening a browser; Browser opens them.
  */
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using DraleRio.Reinnoire.Core.Online;
 using DraleRio.Reinnoire.Core.UI;
@@ -106,4 +108,27 @@ public sealed class LocalRenewalService : IAsyncDisposable, ILinkOpener
         await Server.DisposeAsync();
         Token.Dispose();
     }
+}
+
+/// <summary>
+/// A thread that runs every continuation posted to it in turn, as the WPF dispatcher runs the
+/// program's: a test that awaits Switch() goes on there, and so does each await of the view model.
+/// </summary>
+public sealed class OneThread : SynchronizationContext, INotifyCompletion
+{
+    private readonly BlockingCollection<Action> _queue = [];
+
+    private OneThread() => new Thread(() =>
+    {
+        SetSynchronizationContext(this);
+        foreach (var work in _queue.GetConsumingEnumerable())
+            work();
+    }) { IsBackground = true }.Start();
+
+    public static OneThread Switch() => new();
+    public OneThread GetAwaiter() => this;
+    public bool IsCompleted => false;
+    public void OnCompleted(Action continuation) => _queue.Add(continuation);
+    public void GetResult() { }
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Add(() => d(state));
 }

@@ -11,6 +11,7 @@ public sealed class OnlineRenewalTests
     [Fact]
     public async Task RenewsOnlineWithTheChosenPeriodTheBillAndAnAcceptedPromo()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync();
         var main = local.Main;
         var renewal = main.RenewOnlineAsync();
@@ -46,6 +47,7 @@ public sealed class OnlineRenewalTests
     [Fact]
     public async Task OpensTheServicesLinksAndIdentificationIsTakenFromItsPage()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync();
         var main = local.Main;
         await local.PlaceOrderAsync();
@@ -67,6 +69,7 @@ public sealed class OnlineRenewalTests
     [Fact]
     public async Task InstallsTheIssuedCertificateOnceIdentifiedAndPaid()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync();
         var main = local.Main;
         await local.PlaceOrderAsync();
@@ -88,6 +91,7 @@ public sealed class OnlineRenewalTests
     [Fact]
     public async Task RekeysOnTheTokenWhenTheServerAsksAndRemovesTheOldCertificate()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync(minimumKeyBits: 3072);
         var main = local.Main;
         await local.PlaceOrderAsync("renew-org");
@@ -113,6 +117,7 @@ public sealed class OnlineRenewalTests
     [Fact]
     public async Task ChangesWhoIsInvoicedOnTheServer()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync();
         var main = local.Main;
         await local.PlaceOrderAsync();
@@ -132,6 +137,7 @@ public sealed class OnlineRenewalTests
     [Fact]
     public async Task RefusedRenewalsShowTheProgramsOwnMessages()
     {
+        await OneThread.Switch();
         // A certificate the service did not issue.
         await using (var local = await LocalRenewalService.StartAsync())
         {

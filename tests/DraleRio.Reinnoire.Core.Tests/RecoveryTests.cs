@@ -16,6 +16,7 @@ public sealed class RecoveryTests
     [Fact]
     public async Task RecoversTheTokenWithANewPinThatOpensIt()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync();
         await local.Main.StartRecoveryAsync();
         var recovery = local.Main.Recovery!;
@@ -46,6 +47,7 @@ public sealed class RecoveryTests
     [Fact]
     public async Task AWrongCodeIsRefusedWithTheProgramsMessage()
     {
+        await OneThread.Switch();
         await using var local = await LocalRenewalService.StartAsync();
         await local.Main.StartRecoveryAsync();
         var recovery = local.Main.Recovery!;

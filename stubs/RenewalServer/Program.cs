@@ -117,16 +117,8 @@ namespace DraleRio.RenewalServer
             // The signed challenge request: the holder's subject and key, signed by that key, with the challenge.
             IResult? Refuse(JsonElement body, X509Certificate2 certificate)
             {
-                CertificateRequest request;
-                try
-                {
-                    request = CertificateRequest.LoadSigningRequest(Convert.FromBase64String(body.GetProperty("csr").GetString()!),
-                        HashAlgorithmName.SHA256, CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
-                }
-                catch (CryptographicException)
-                {
+                if (RenewalService.ReadRequest(Convert.FromBase64String(body.GetProperty("csr").GetString()!)) is not { } request)
                     return Error(400, "csr_invalid", "The request's signature does not verify.");
-                }
                 if (!service.Challenges.TryGetValue(certificate.Thumbprint, out var challenge))
                     return Error(400, "challenge_expired", "Ask for a new challenge.");
                 var password = request.OtherRequestAttributes.FirstOrDefault(a => a.Oid?.Value == "1.2.840.113549.1.9.7");
@@ -296,15 +288,8 @@ namespace DraleRio.RenewalServer
                 if (RenewalService.Stage(order) != "AWAITING_REKEY" || order.RekeyChallenge is null)
                     return Error(409, "wrong_state", "No new key is asked for.");
                 var csr = Convert.FromBase64String(body.GetProperty("csr").GetString()!);
-                CertificateRequest made;
-                try
-                {
-                    made = CertificateRequest.LoadSigningRequest(csr, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
-                }
-                catch (CryptographicException)
-                {
+                if (RenewalService.ReadRequest(csr) is not { } made)
                     return Error(400, "csr_invalid", "The request's signature does not verify.");
-                }
                 using var newKey = made.PublicKey.GetRSAPublicKey();
                 if (newKey is null || newKey.KeySize < settings.MinimumKeyBits
                     || made.PublicKey.EncodedKeyValue.RawData.SequenceEqual(order.Certificate.PublicKey.EncodedKeyValue.RawData))

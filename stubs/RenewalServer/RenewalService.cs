@@ -190,11 +190,23 @@ public sealed class RenewalService
         if (order.Issued is not null || !order.Identified || (order.Period.HolderPays && !order.Paid)
             || (order.RekeyRequired && order.RekeyCsr is null))
             return;
-        var request = CertificateRequest.LoadSigningRequest(order.RekeyCsr ?? order.Csr,
-            HashAlgorithmName.SHA256, CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
+        var request = ReadRequest(order.RekeyCsr ?? order.Csr)!;
         order.Issued = Issue(order.Certificate.SubjectName, request.PublicKey, order.Period.ValidityMonths);
         order.Version++;
         Log($"Order {order.Id}: certificate issued");
+    }
+
+    /// <summary>The PKCS#10 request, or null when its signature does not verify.</summary>
+    internal static CertificateRequest? ReadRequest(byte[] der)
+    {
+        try
+        {
+            return CertificateRequest.LoadSigningRequest(der, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.Default, RSASignaturePadding.Pkcs1);
+        }
+        catch (CryptographicException)
+        {
+            return null;
+        }
     }
 
     internal static string Stage(Order order) =>

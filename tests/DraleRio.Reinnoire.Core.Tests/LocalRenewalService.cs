@@ -83,17 +83,18 @@ public sealed class LocalRenewalService : IAsyncDisposable, ILinkOpener
         }
     }
 
-    /// <summary>Places an order on the default period: data unchanged, a new bill typed in the form.</summary>
+    /// <summary>Places an order on the period: data unchanged and, where the holder pays, a new bill typed in the form.</summary>
     public async Task PlaceOrderAsync(string period = "renew-12")
     {
         var renewal = Main.RenewOnlineAsync();
         await Until(() => Main.IsChoosingPeriod, renewal);
         Main.SelectedPeriod = Main.PeriodOptions.Single(p => p.Option.ProductId == period);
+        var holderPays = Main.SelectedPeriod.Option.HolderPays;
         Main.ConfirmPeriod();
         await Until(() => Main.IsAskingDataChange, renewal);
         Main.DataUnchangedSelected = true;
         Main.ConfirmDataAnswer();
-        if (period != "renew-org")
+        if (holderPays)
         {
             await Until(() => Main.ShowBillingForm, renewal);
             (Main.BillingForm.Name, Main.BillingForm.City, Main.BillingForm.County, Main.BillingForm.Country) = ("Ana Test", "Cluj-Napoca", "Cluj", "RO");

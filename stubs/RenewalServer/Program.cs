@@ -142,7 +142,7 @@ namespace DraleRio.RenewalServer
                     paymentRequired = o.Period.HolderPays, payer = o.Period.HolderPays ? "HOLDER" : "ORGANIZATION",
                     paymentReceived = o.Paid, billingEditable = o.Period.HolderPays && !o.Paid,
                     rekey = o.RekeyRequired
-                        ? new { required = true, reason = "KEY_TOO_SMALL", csrAccepted = o.RekeyCsr is not null, deskFallback = false }
+                        ? new { required = true, reason = "WEAK_KEY", csrAccepted = o.RekeyCsr is not null, deskFallback = false }
                         : null,
                 };
             }

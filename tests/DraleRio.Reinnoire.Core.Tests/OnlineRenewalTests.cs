@@ -99,6 +99,7 @@ public sealed class OnlineRenewalTests
         await local.Browser.GetStringAsync(main.IdentificationLink!.Url);
         await main.PollOnlineAsync();
         Assert.True(main.IsRekeyPending);
+        Assert.Contains(Localizer.L("rekey.reason.weakKey"), main.RekeyBody);
 
         await main.RekeyAsync();
         var order = local.Service.Orders.Values.Single();

@@ -5,7 +5,7 @@
  * pages that the service's links lead to, over HTTPS with a certificate of its own CA. Opening the
  * identification page marks the order identified; the payment page takes no payment.
  *   dotnet run --project stubs/RenewalServer
- *   dotnet run --project stubs/RenewalServer -- issue <public-key.der> <token-serial> <admin-pin> <out.cer>
+ *   dotnet run --project stubs/RenewalServer -- issue $PWD/<public-key.der> <token-serial> <admin-pin> $PWD/<out.cer>
  * The second hands out a first certificate for a token key and adds it to the CurrentUser\My store.
  */
 using System.Net;

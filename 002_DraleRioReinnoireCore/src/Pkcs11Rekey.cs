@@ -45,10 +45,10 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         RekeyAuthorization authorization, RekeyKeySpec spec, RekeyKeyPlan plan, string pin)
     {
         // The predecessor's certificate both picks the slot and identifies the old key, and the
-        // slot handed to the callback is not used here. The placement chosen at construction is
-        // passed on into the static overload.
+        // slot handed to the callback is not used here. The placement chosen at construction and
+        // the PIN are passed on into the static overload.
         return WithUserSession(predecessorDer, pin, (session, _) =>
-            CreateRequest(session, predecessorDer, enrollmentId, authorization, spec, plan, placement));
+            CreateRequest(session, predecessorDer, enrollmentId, authorization, spec, plan, placement, pin));
     }
 
     /// <summary>Imports the issued certificate and reads back the object that was made.</summary>
@@ -426,7 +426,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
     /// <summary>Generates the pair and builds the request's key parts. The orphan guard is passed by the caller.</summary>
     private static RekeyRequest CreateRequest(
         ISession session, byte[] predecessorDer, Guid enrollmentId,
-        RekeyAuthorization authorization, RekeyKeySpec spec, RekeyKeyPlan plan, RekeyPlacement placement)
+        RekeyAuthorization authorization, RekeyKeySpec spec, RekeyKeyPlan plan, RekeyPlacement placement, string pin)
     {
         // The old key is found before anything is created. A key that requires a per-use login
         // stops the run before any orphan is destroyed or any pair is generated.
@@ -598,10 +598,12 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         var mechanism = session.Factories.MechanismFactory;
         // The request is built around the new public key and the authorization's subject and
         // challenge. Its signature is made on the token with the new private key through the
-        // callback.
+        // callback, with the context-specific login that a key asking for a per-use login needs.
         var request = RekeyRequestBuilder.Build(
             authorization.SubjectDer, newKey, authorization.Challenge,
-            data => session.Sign(mechanism.Create(CKM.CKM_SHA256_RSA_PKCS), privateHandle, data));
+            data => wants.AlwaysAuthenticate
+                ? session.Sign(mechanism.Create(CKM.CKM_SHA256_RSA_PKCS), privateHandle, pin, data)
+                : session.Sign(mechanism.Create(CKM.CKM_SHA256_RSA_PKCS), privateHandle, data));
         AppLog.Info(
             $"Rekey key {(reusedPair ? "reused" : "generated")}: label \"{keyLabel}\"" +
             $", {readBack.ModulusBits} bits" +

@@ -3267,12 +3267,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
     private void SetStatus(StatusKind kind, string message, string? title = null, bool stage = false)
     {
         // The stage flag and the title are stored along with the message; ShowStatusBar reads the
-        // flag.
+        // flag and the kind, so it is announced once both are set.
         _statusIsStage = stage;
-        Raise(nameof(ShowStatusBar));
         StatusTitle = title;
         StatusMessage = message;
         StatusKind = kind;
+        Raise(nameof(ShowStatusBar));
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using DraleRio.Reinnoire.Core.Online;
 using DraleRio.Reinnoire.Core.UI;
 
 namespace DraleRio.Reinnoire.Core.Tests;
@@ -55,11 +56,14 @@ public sealed class TokenJobsTests
         token.Issue(token.Ca, startedDaysAgo: 100);
         var renewed = token.Issue(token.Ca, install: false, startedDaysAgo: 1, validDays: 730);
         var main = SoftHsmToken.CreateMain(new PinAnswers(token.UserPin));
+        bool? stripShown = null;
+        main.PropertyChanged += (_, e) => stripShown = e.PropertyName == nameof(main.ShowStatusBar) ? main.ShowStatusBar : stripShown;
         var response = Path.Combine(token.Folder, "response.cer");
         File.WriteAllBytes(response, renewed.RawData);
 
         await main.InstallAsync(response);
         Assert.Equal(StatusKind.Success, main.StatusKind);
+        Assert.True(stripShown);
         Assert.Equal(renewed.Thumbprint, Assert.Single(main.Certificates).Thumbprint);
 
         using var other = RSA.Create(2048);
@@ -83,6 +87,19 @@ public sealed class TokenJobsTests
         Assert.Equal("key02", Assert.Single(scan.Keys).Label);
         Assert.Equal(new UnusedKeyRemoval(1, 0), rekey.RemoveUnusedKeys(issued.RawData, scan.Keys, token.UserPin));
         Assert.Empty(rekey.FindUnusedKeys(issued.RawData).Keys);
+    }
+
+    [Fact]
+    public void SignsTheRekeyRequestWithANewKeyThatAsksALoginForEachSignature()
+    {
+        using var token = new SoftHsmToken();
+        var issued = token.Issue(token.Ca);
+        var authorization = new RekeyAuthorization("challenge", issued.SubjectName.RawData, [new(RekeyKeySpec.Rsa, 2048)], null, "rekey");
+
+        var request = new Pkcs11Rekey(RekeyPlacement.Signature).CreateRequest(issued.RawData, Guid.NewGuid(), authorization,
+            authorization.AcceptedKeys[0], new RekeyKeyPlan(false, [], _ => { }), token.UserPin);
+        Assert.True(request.ReadBack.AlwaysAuthenticate);
+        Assert.NotEmpty(request.Csr);
     }
 
     [Fact]

@@ -139,7 +139,8 @@ public sealed class SafeNetInstaller : ISafeNetInstaller
 
     /// <summary>
     /// The filtered Win32Exception catch precedes the general one, and cancellation of the
-    /// download, the hash or the wait becomes Cancelled, so no exception reaches the caller.
+    /// download, the hash or the wait becomes Cancelled (a download's timeout is a failure), so no
+    /// exception reaches the caller.
     /// </summary>
     private async Task<SafeNetInstallOutcome> GuardAsync(string what, Func<Task<SafeNetInstallOutcome>> run)
     {
@@ -152,7 +153,7 @@ public sealed class SafeNetInstaller : ISafeNetInstaller
             AppLog.Info($"SafeNet {what.ToLowerInvariant()}: the holder declined the elevation prompt");
             return SafeNetInstallOutcome.Cancelled;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException ex) when (ex.InnerException is not TimeoutException)
         {
             return SafeNetInstallOutcome.Cancelled;
         }

@@ -68,7 +68,7 @@ public sealed partial class RenewalRequestBuilder : IRenewalRequestBuilder
     {
         // The CSR carries the certificate's own subject, byte for byte, so the
         // name cannot drift and a non-Latin name needs no retyping.
-        string der = WithPin(certificate, pin, p =>
+        string encoded = WithPin(certificate, pin, p =>
         {
             CX509CertificateRequestPkcs10 request = NewRequest(certificate, certificate.Certificate.SubjectName.RawData, p);
             // The subject key identifier and key usage extensions are left out
@@ -81,16 +81,16 @@ public sealed partial class RenewalRequestBuilder : IRenewalRequestBuilder
             }
             // When wrapping, plain base64 is requested so it can be decoded back to DER for the
             // CMS; otherwise CertEnroll's base64 with request header lines is returned as is, so
-            // der holds text in both cases.
+            // encoded holds text in both cases.
             return Sign(request, WrapsFileRequests ? EncodingType.XCN_CRYPT_STRING_BASE64 : EncodingType.XCN_CRYPT_STRING_BASE64REQUESTHEADER);
         });
 
         if (!WrapsFileRequests)
-            return der;
+            return encoded;
 
         // The CMS is signed by the same key, with the same pin, after the request itself has been
         // signed.
-        byte[] cms = Wrap(Convert.FromBase64String(der), certificate, pin);
+        byte[] cms = Wrap(Convert.FromBase64String(encoded), certificate, pin);
         // The PEM label is CMS, and a newline is appended after the block.
         return PemEncoding.WriteString("CMS".AsSpan(), cms) + "\n";
     }

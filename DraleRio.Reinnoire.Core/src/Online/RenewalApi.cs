@@ -347,7 +347,7 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
     {
         var a = d.Address;
         return new BillingData(
-            d.EntityType ?? "INDIVIDUAL", d.Name ?? "", d.CompanyName ?? "", d.FiscalCode ?? "",
+            d.EntityType ?? BillingData.Individual, d.Name ?? "", d.CompanyName ?? "", d.FiscalCode ?? "",
             d.TradeRegistryNumber ?? "", d.VatStatus ?? "", d.VatNumber ?? "",
             d.BankName ?? "", d.BankAccount ?? "",
             new BillingAddress(a?.Street ?? "", a?.Number ?? "", a?.Building ?? "", a?.Staircase ?? "",

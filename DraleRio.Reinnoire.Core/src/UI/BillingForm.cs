@@ -52,14 +52,14 @@ public sealed class BillingForm : INotifyPropertyChanged
 
     public bool IsVatPayer
     {
-        get => _vatStatus == "VAT_PAYER";
+        get => _vatStatus == BillingData.VatPayer;
         // Same pattern as IsCompany: only true acts, and the status switches through SetVatStatus.
-        set { if (value) SetVatStatus("VAT_PAYER"); }
+        set { if (value) SetVatStatus(BillingData.VatPayer); }
     }
     public bool IsNonVatPayer
     {
-        get => _vatStatus == "NON_VAT_PAYER";
-        set { if (value) SetVatStatus("NON_VAT_PAYER"); }
+        get => _vatStatus == BillingData.NonVatPayer;
+        set { if (value) SetVatStatus(BillingData.NonVatPayer); }
     }
 
     public string Street { get => Get(); set => Set(value); }
@@ -86,7 +86,7 @@ public sealed class BillingForm : INotifyPropertyChanged
 
     public void Load(BillingData billing)
     {
-        var data = billing ?? new BillingData("INDIVIDUAL", "", "", "", "", "", "", "", "", null);
+        var data = billing ?? new BillingData(BillingData.Individual, "", "", "", "", "", "", "", "", null);
         var at = data.Where;
         _values.Clear();
         _errors.Clear();
@@ -113,7 +113,7 @@ public sealed class BillingForm : INotifyPropertyChanged
         // Normalizes before validating, so both the returned data and the error messages reflect
         // the normalized values rather than the raw input.
         var who = BillingRules.Normalize(new BillingData(
-            IsCompany ? "LEGAL_ENTITY" : "INDIVIDUAL",
+            IsCompany ? BillingData.LegalEntity : BillingData.Individual,
             Name, CompanyName, FiscalCode, TradeRegistryNumber, _vatStatus, VatNumber,
             BankName, BankAccount,
             new BillingAddress(Street, Number, Building, Staircase, Entrance, Floor,
@@ -145,7 +145,7 @@ public sealed class BillingForm : INotifyPropertyChanged
         Raise(nameof(IsNonVatPayer));
         ClearError(BillingField.VatStatus);
         // Choosing non-VAT-payer also drops any VAT number error.
-        if (status != "VAT_PAYER") ClearError(BillingField.VatNumber);
+        if (status != BillingData.VatPayer) ClearError(BillingField.VatNumber);
     }
 
     private string Get([System.Runtime.CompilerServices.CallerMemberName] string name = "")

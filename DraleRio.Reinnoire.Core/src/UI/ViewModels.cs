@@ -119,11 +119,11 @@ public static class HolderDate
         foreach (var id in new[] { "Europe/Bucharest", "GTB Standard Time" })
         {
             try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
-            catch (Exception exn) when (exn is TimeZoneNotFoundException or InvalidTimeZoneException)
+            catch (Exception ex) when (ex is TimeZoneNotFoundException or InvalidTimeZoneException)
             {
                 // A missing or invalid zone is logged and the next id is tried, so a lookup never
                 // throws out of the type initializer.
-                AppLog.Error($"Time zone {id} not available", exn);
+                AppLog.Error($"Time zone {id} not available", ex);
             }
         }
         return TimeZoneInfo.Local;

@@ -13,13 +13,12 @@ namespace DraleRio.Reinnoire.Core.Online;
 /// Lawful user-PIN constraints in force for one classification, gathered
 /// before the first PIN prompt. Together they let the manager show a usable
 /// entry box and reject a new PIN the token would refuse anyway.
-/// SYNC-005, NORM-011.
 /// </summary>
 public sealed record RecoveryPinRule(int MinLength, int MaxLength, bool RejectRepeated)
 {
     /// <summary>
     /// Fails SAFE toward the issuer-registered policy: nothing is known
-    /// about THIS token's limits until login (NORM-011), so the policy's
+    /// about THIS token's limits until login, so the policy's
     /// lower bound constrains a new PIN now. The smallest declared maximum
     /// applies; an undeclared one (zero) is ignored.
     /// </summary>

@@ -426,7 +426,7 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
     public async Task<RecoveryView> GetRecoveryAsync(string id, string session, CancellationToken ct = default)
     {
         using var response = await SendAsync(RenewalApiStep.RecoveryStatus, HttpMethod.Get,
-            RecoveryPath(id), session, null, ct, RecoverySession);
+            RecoveryPath(id), session, null, ct, RecoverySessionHeader);
         var dto = await ReadAsync<RecoveryViewDto>(response, ct);
         // An older server may omit the policy entirely. The view then gets lengths of 0, a null
         // format and RejectRepeated false.
@@ -447,20 +447,20 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
     public async Task SendRecoveryCodeAsync(string id, string session, string channel, CancellationToken ct = default)
     {
         using var response = await SendAsync(RenewalApiStep.RecoveryCode, HttpMethod.Post,
-            RecoveryPath(id) + "/codes", session, new { channel }, ct, RecoverySession);
+            RecoveryPath(id) + "/codes", session, new { channel }, ct, RecoverySessionHeader);
     }
 
     public async Task VerifyRecoveryCodeAsync(
         string id, string session, string channel, string code, CancellationToken ct = default)
     {
         using var response = await SendAsync(RenewalApiStep.RecoveryVerification, HttpMethod.Post,
-            RecoveryPath(id) + "/codes/verification", session, new { channel, code }, ct, RecoverySession);
+            RecoveryPath(id) + "/codes/verification", session, new { channel, code }, ct, RecoverySessionHeader);
     }
 
     public async Task<RecoveryLease> LeaseAdminPinAsync(string id, string session, CancellationToken ct = default)
     {
         using var response = await SendAsync(RenewalApiStep.RecoveryLease, HttpMethod.Post,
-            RecoveryPath(id) + "/admin-pin-lease", session, null, ct, RecoverySession);
+            RecoveryPath(id) + "/admin-pin-lease", session, null, ct, RecoverySessionHeader);
         // Reads raw bytes instead of deserialising, so the PINs never pass through a string. The
         // finally wipes the body buffer even when parsing throws.
         var body = await response.Content.ReadAsByteArrayAsync(ct);
@@ -475,7 +475,7 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
         // serializer options keep null properties.
         using var response = await SendAsync(RenewalApiStep.RecoveryLeaseResult, HttpMethod.Post,
             RecoveryPath(id) + "/admin-pin-lease/result", session,
-            new { leaseId, outcome, authenticatedWith }, ct, RecoverySession);
+            new { leaseId, outcome, authenticatedWith }, ct, RecoverySessionHeader);
     }
 
     public async Task CompleteRecoveryAsync(
@@ -485,7 +485,7 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
         // rather than sending "reason": null.
         object body = reason is null ? new { outcome } : new { outcome, reason };
         using var response = await SendAsync(RenewalApiStep.RecoveryCompletion, HttpMethod.Post,
-            RecoveryPath(id) + "/completion", session, body, ct, RecoverySession);
+            RecoveryPath(id) + "/completion", session, body, ct, RecoverySessionHeader);
     }
 
     private static string RecoveryPath(string id) => "api/v1/token-recoveries/" + Uri.EscapeDataString(id);
@@ -551,7 +551,7 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
     /// Drops null and empty channel names and returns an empty list when the server sent none.
     /// </summary>
     private static IReadOnlyList<string> ToChannels(List<string>? channels)
-        => channels?.Where(static c => !string.IsNullOrEmpty(c)).Select(static c => c).ToList() ?? [];
+        => channels?.Where(static c => !string.IsNullOrEmpty(c)).ToList() ?? [];
 
     /// <summary>
     /// Keeps only contacts that have both a channel and a masked value. Incomplete entries vanish
@@ -755,8 +755,8 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
             switch (element.ValueKind)
             {
                 case JsonValueKind.String when decimal.TryParse(element.GetString(),
-                    NumberStyles.Number, CultureInfo.InvariantCulture, out var text):
-                    return text;
+                    NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed):
+                    return parsed;
                 case JsonValueKind.Number when element.TryGetDecimal(out var number):
                     return number;
             }
@@ -812,12 +812,12 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
         var shown = $"{algorithm ?? "-"} bits={(bits.ValueKind == JsonValueKind.Undefined ? "-" : bits.GetRawText())} curve={curve ?? "-"}";
         if (string.IsNullOrEmpty(algorithm)) return Drop(shown, "no algorithm");
         // Only RSA keys are created here — an EC spec can never be fulfilled.
-        if (!string.Equals(algorithm, "RSA", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(algorithm, RekeyKeySpec.Rsa, StringComparison.OrdinalIgnoreCase))
             return Drop(shown, "only RSA keys are created by this application");
         if (bits.ValueKind != JsonValueKind.Number || !bits.TryGetInt32(out var size)) return Drop(shown, "no whole-number size");
         if (size is < MinRekeyRsaBits or > MaxRekeyRsaBits)
             return Drop(shown, "size not supported on the token");
-        return new RekeyKeySpec("RSA", size);
+        return new RekeyKeySpec(RekeyKeySpec.Rsa, size);
     }
 
     /// <summary>
@@ -957,5 +957,5 @@ public sealed class RenewalApi : IRenewalApi, IRecoveryApi
     /// Carries the recovery session for every call after StartRecoveryAsync, instead of the renewal
     /// header.
     /// </summary>
-    private const string RecoverySession = "X-Recovery-Session";
+    private const string RecoverySessionHeader = "X-Recovery-Session";
 }

@@ -132,8 +132,7 @@ public sealed partial class TokenRecovery
         try
         {
             var opened = await api.StartRecoveryAsync(certificateDer);
-            (_id, _session, var contacts) = (opened.Id, opened.Session, opened.Contacts);
-            Contacts = contacts;
+            (_id, _session, Contacts) = (opened.Id, opened.Session, opened.Contacts);
             AppLog.Info($"Recovery case {_id} opened: {Contacts.Count} contact(s)");
         }
         catch (Exception ex)
@@ -152,7 +151,7 @@ public sealed partial class TokenRecovery
         }
 
         // The first channel is named here rather than taken from NextChannel.
-        return await BeginChannelAsync("SMS");
+        return await BeginChannelAsync(RecoveryChannel.Sms);
     }
 
     // Moves to a channel and asks for its code.

@@ -149,18 +149,18 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // WriteIntegerUnsigned then writes back the single leading zero DER needs when the high
         // bit is set. The hash therefore depends only on the key, not on how many zero bytes the
         // parameters carried.
-        var subjectPublicKeyInfo = new AsnWriter(AsnEncodingRules.DER);
-        using (subjectPublicKeyInfo.PushSequence())
+        var rsaPublicKey = new AsnWriter(AsnEncodingRules.DER);
+        using (rsaPublicKey.PushSequence())
         {
-            subjectPublicKeyInfo.WriteIntegerUnsigned(
+            rsaPublicKey.WriteIntegerUnsigned(
                 StripZeros(publicKey.Modulus ?? throw new ArgumentException("No modulus", nameof(publicKey))));
-            subjectPublicKeyInfo.WriteIntegerUnsigned(
+            rsaPublicKey.WriteIntegerUnsigned(
                 StripZeros(publicKey.Exponent ?? throw new ArgumentException("No exponent", nameof(publicKey))));
         }
 
         // SHA-1 gives a 20-byte id, the same length as the random id GenerateOnce assigns before
         // the pair exists.
-        return SHA1.HashData(subjectPublicKeyInfo.Encode());
+        return SHA1.HashData(rsaPublicKey.Encode());
     }
 
     /// <summary>The pair an earlier attempt should have kept: a sound one with no certificate, if any.</summary>
@@ -223,7 +223,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
     }
 
     /// <summary>
-    /// Describe fills both match flags with fixed values, and the handles it gets were already
+    /// DescribeOldKey fills both match flags with fixed values, and the handles it gets were already
     /// matched to the predecessor's key, so here the class decides: only a readable public or
     /// private key class passes.
     /// </summary>
@@ -255,7 +255,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
     }
     /// <summary>Signs the transfer message with the certificate's own key, on the token or in software.</summary>
     internal static byte[] SignBinding(
-        X509Certificate2 predecessor, byte[] m, Func<CKM, byte[], byte[]> sign)
+        X509Certificate2 predecessor, byte[] message, Func<CKM, byte[], byte[]> sign)
     {
         byte[] signature;
         string algorithm;
@@ -267,7 +267,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
             {
                 algorithm = "RSA";
                 // CKM_SHA256_RSA_PKCS hashes on the token, so the whole message is passed in.
-                signature = sign(CKM.CKM_SHA256_RSA_PKCS, m);
+                signature = sign(CKM.CKM_SHA256_RSA_PKCS, message);
             }
             else
             {
@@ -281,7 +281,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
                 algorithm = "EC";
                 // CKM_ECDSA signs a hash it is given: the message is hashed with SHA-256
                 // here and the token returns the raw r||s.
-                var rs = sign(CKM.CKM_ECDSA, SHA256.HashData(m));
+                var rs = sign(CKM.CKM_ECDSA, SHA256.HashData(message));
                 // RekeyBinding converts the token's raw r||s. Input it rejects with
                 // ArgumentException is reported the same way as a signature that fails to verify.
                 try { signature = RekeyBinding.EncodeEcdsaSignature(rs); }
@@ -295,7 +295,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
 
         // Every signature from either branch is checked against the certificate before it is
         // returned, so a wrong key object or mechanism is caught here.
-        if (!RekeyBinding.Verify(predecessor, m, signature))
+        if (!RekeyBinding.Verify(predecessor, message, signature))
         {
             throw new InvalidOperationException(
                 "The old key's signature does not verify against the current certificate.");
@@ -469,7 +469,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // an orphan candidate.
         if (plan.ReuseEarlier)
         {
-            var description = new List<EarlierPair>();
+            var earlierPairs = new List<EarlierPair>();
             var candidates = new Dictionary<string, (IObjectHandle Public, IObjectHandle Private)>(StringComparer.Ordinal);
             foreach (var id in plan.Earlier)
             {
@@ -497,17 +497,17 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
                 }
                 // Soundness comes from ReadProvenance on the private half, the same reading that
                 // later decides whether a new key may sign.
-                description.Add(new EarlierPair(id, ReadProvenance(session, p.Private).Sound, hasCertificate, placed));
+                earlierPairs.Add(new EarlierPair(id, ReadProvenance(session, p.Private).Sound, hasCertificate, placed));
                 // TryAdd keeps the first handles seen for an id listed twice. The key is uppercase
                 // hex, matching the lookup below.
                 candidates.TryAdd(Convert.ToHexString(id), p);
             }
 
-            reuseId = PickReuse(description);
+            reuseId = PickReuse(earlierPairs);
             if (reuseId is not null)
             {
-                // The lookup cannot miss: PickReuse returns an Id taken from description, and
-                // every entry in description had its handles added under the same hex.
+                // The lookup cannot miss: PickReuse returns an Id taken from earlierPairs, and
+                // every entry in earlierPairs had its handles added under the same hex.
                 var pair = candidates[Convert.ToHexString(reuseId)];
                 publicHandle = pair.Public;
                 privateHandle = pair.Private;
@@ -580,7 +580,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         readBack = WithUsage(session, privateHandle, readBack) with
         {
             CkaId = Convert.ToHexString(keyId).ToLowerInvariant(),
-            LocatedBy = reusedPair ? "REUSED" : "GENERATED"
+            LocatedBy = reusedPair ? KeyReadBack.Reused : KeyReadBack.Generated
         };
 
         // Soundness is judged from the provenance flags that were read back. An unsound key stops
@@ -632,7 +632,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // RSA and EC are told apart by the predecessor's public key. For any other key type the
         // method returns null, and the caller then throws OldKeyMissingException.
         var attributes = session.Factories.ObjectAttributeFactory;
-        byte[]? LocatedBy()
+        byte[]? CertificateObjectId()
         {
             // Only a certificate object whose value equals the predecessor's DER byte for byte
             // counts. When none does, the default tuple's Object is null.
@@ -654,7 +654,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
 
             // The fallback is an RSA private key with the certificate object's CKA_ID, and the
             // first such object is returned as it is.
-            if (LocatedBy() is not { Length: > 0 } value)
+            if (CertificateObjectId() is not { Length: > 0 } value)
             {
                 return null;
             }
@@ -678,7 +678,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
             var q = ecdsa.ExportParameters(false).Q;
             byte[] point = [0x04, .. q.X!, .. q.Y!];
 
-            if (LocatedBy() is not { Length: > 0 } value)
+            if (CertificateObjectId() is not { Length: > 0 } value)
             {
                 return null;
             }
@@ -697,11 +697,11 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
                 }).FirstOrDefault();
                 // The public half with the same id supplies the point. A private key whose public
                 // half is missing, or withholds the point, is accepted on the id alone.
-                var association = publicHalf is null ? null : TryReadBytes(session, publicHalf, CKA.CKA_EC_POINT);
+                var tokenPoint = publicHalf is null ? null : TryReadBytes(session, publicHalf, CKA.CKA_EC_POINT);
                 // When a point can be read, the private key is accepted only if the unwrapped
                 // point equals the certificate's; otherwise the next private object with this id
                 // is tried.
-                if (association is not { Length: > 0 } || UnwrapPoint(association).SequenceEqual(point))
+                if (tokenPoint is not { Length: > 0 } || UnwrapPoint(tokenPoint).SequenceEqual(point))
                 {
                     return handle;
                 }
@@ -1017,7 +1017,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         {
             // The key type prints as RSA for CKK_RSA, and otherwise as the enum name without its
             // CKK_ prefix; for example, CKK_EC gives EC.
-            var type = (CKK)(int)values[6].GetValueAsUlong();
+            var type = (CKK)values[6].GetValueAsUlong();
             keyType = type == CKK.CKK_RSA ? "RSA" : type.ToString().Replace("CKK_", "");
         }
 
@@ -1288,7 +1288,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // IsOrphanHalf treats as failing.
         var values = session.GetAttributeValue(handle, new List<CKA> { CKA.CKA_CLASS, CKA.CKA_LABEL, CKA.CKA_LOCAL });
         var modulus = TryReadBytes(session, handle, CKA.CKA_MODULUS);
-        CKO? objectClass = values[0].CannotBeRead ? null : (CKO)(int)values[0].GetValueAsUlong();
+        CKO? objectClass = values[0].CannotBeRead ? null : (CKO)values[0].GetValueAsUlong();
         var label = values[1].CannotBeRead ? null : values[1].GetValueAsString();
         bool? local = values[2].CannotBeRead ? null : values[2].GetValueAsBool();
         // The old key is recognised by the handle's object id, which still works when its CKA_ID
@@ -1306,7 +1306,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // The class is read again just before the destroy, so only key objects are destroyed here.
         // Anything else throws, and DestroyOrphans catches that and reports the id.
         var value = session.GetAttributeValue(handle, new List<CKA> { CKA.CKA_CLASS })[0].GetValueAsUlong();
-        var objectClass = (CKO)(int)value;
+        var objectClass = (CKO)value;
         if (objectClass is not (CKO.CKO_PUBLIC_KEY or CKO.CKO_PRIVATE_KEY))
         {
             throw new InvalidOperationException(
@@ -1363,7 +1363,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
 
         // The class is read again before the destroy, even though the search was by certificate
         // class.
-        var objectClass = (CKO)(int)session.GetAttributeValue(target, new List<CKA> { CKA.CKA_CLASS })[0].GetValueAsUlong();
+        var objectClass = (CKO)session.GetAttributeValue(target, new List<CKA> { CKA.CKA_CLASS })[0].GetValueAsUlong();
         if (objectClass != CKO.CKO_CERTIFICATE)
         {
             throw new InvalidOperationException(
@@ -1426,7 +1426,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
                 return OldKeyOutcome.NotFound;
             }
 
-            if (!IsOldKeyHalf(Describe(session, handle)))
+            if (!IsOldKeyHalf(DescribeOldKey(session, handle)))
             {
                 AppLog.Info("The object found as the old private key is not a key; nothing is removed");
                 return OldKeyOutcome.Kept;
@@ -1441,7 +1441,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
             {
                 try
                 {
-                    if (IsOldKeyHalf(Describe(session, publicHandle)))
+                    if (IsOldKeyHalf(DescribeOldKey(session, publicHandle)))
                     {
                         DestroyKeyHalf(session, publicHandle);
                     }
@@ -1463,13 +1463,13 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
     }
 
     /// <summary>An object's class: the guards' evidence.</summary>
-    private static OldKeyObject Describe(ISession session, IObjectHandle handle)
+    private static OldKeyObject DescribeOldKey(ISession session, IObjectHandle handle)
     {
         // Only the class is read. Both match flags are fixed, because callers reach this only with
         // handles already matched to the predecessor's key by modulus and exponent.
         var value = session.GetAttributeValue(handle, new List<CKA> { CKA.CKA_CLASS })[0];
         return new OldKeyObject(
-            value.CannotBeRead ? null : (CKO)(int)value.GetValueAsUlong(),
+            value.CannotBeRead ? null : (CKO)value.GetValueAsUlong(),
             MatchesPredecessor: true,
             MatchesAnotherCertificate: false);
     }
@@ -1513,7 +1513,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // The class is read again before the destroy. A non-key class throws
         // InvalidOperationException, which both RemoveOldKey and RemoveUnused catch.
         var value = session.GetAttributeValue(handle, new List<CKA> { CKA.CKA_CLASS })[0].GetValueAsUlong();
-        var objectClass = (CKO)(int)value;
+        var objectClass = (CKO)value;
         if (objectClass is not (CKO.CKO_PUBLIC_KEY or CKO.CKO_PRIVATE_KEY))
         {
             throw new InvalidOperationException(
@@ -1676,7 +1676,7 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
         // IsUnusedKeyHalf treats as refusing a private key and any unknown class.
         var values = session.GetAttributeValue(handle, new List<CKA> { CKA.CKA_CLASS, CKA.CKA_LOCAL });
         return new UnusedKeyObject(
-            values[0].CannotBeRead ? null : (CKO)(int)values[0].GetValueAsUlong(),
+            values[0].CannotBeRead ? null : (CKO)values[0].GetValueAsUlong(),
             values[1].CannotBeRead ? null : values[1].GetValueAsBool(),
             matchesCertificate);
     }
@@ -1707,20 +1707,20 @@ public sealed partial class Pkcs11Rekey(RekeyPlacement placement = RekeyPlacemen
                     continue;
                 }
 
-                var pair = session.FindAllObjects(new List<IObjectAttribute>
+                var publicHalf = session.FindAllObjects(new List<IObjectAttribute>
                 {
                     attributes.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY),
                     attributes.Create(CKA.CKA_ID, id)
                 }).FirstOrDefault();
-                if (pair is null)
+                if (publicHalf is null)
                 {
                     continue;
                 }
 
                 // ReadBytes lets any PKCS#11 error propagate here, whereas TryReadBytes above maps
                 // an invalid or sensitive attribute to null.
-                modulus = ReadBytes(session, pair, CKA.CKA_MODULUS);
-                exponent = ReadBytes(session, pair, CKA.CKA_PUBLIC_EXPONENT);
+                modulus = ReadBytes(session, publicHalf, CKA.CKA_MODULUS);
+                exponent = ReadBytes(session, publicHalf, CKA.CKA_PUBLIC_EXPONENT);
             }
 
             if (modulus is not null && exponent is not null

@@ -1315,10 +1315,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
     {
         get
         {
-            var selected = _selectedPeriod;
             // For example, options where the holder pays for one year and the organisation pays
             // for two: choosing the one year shows the warning.
-            return selected?.Option?.HolderPays == true &&
+            return _selectedPeriod?.Option?.HolderPays == true &&
                 PeriodOptions.Any(p => !p.Option.HolderPays);
         }
     }
@@ -1351,7 +1350,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
 
         // Only a duration that a single option has is named by it; where
         // several options share one, the duration alone cannot tell them apart.
-        var whole = options
+        var uniqueMonths = options
             .Select(PeriodText.Months)
             .Where(m => m > 0)
             .GroupBy(m => m)
@@ -1362,7 +1361,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
         // For options of 12, 12 and 24 months the set is {24}: only the two-year option is named
         // by its duration, and options of 0 months never are.
         foreach (var option in options)
-            PeriodOptions.Add(new PeriodOption(option, whole.Contains(PeriodText.Months(option))));
+            PeriodOptions.Add(new PeriodOption(option, uniqueMonths.Contains(PeriodText.Months(option))));
 
         _periodOfferedAgain = offeredAgain;
         // Continuations run asynchronously, so the flow waiting on this does not run inside the
@@ -2648,7 +2647,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
                 var state = i < active ? StepState.Done : i == active ? StepState.Active : StepState.Next;
                 // A current step on the token that is not yet working is
                 // waiting on the holder's PIN.
-                var spinning = state == StepState.Active && !_working &&
+                var waitingForPin = state == StepState.Active && !_working &&
                     ownSteps[i] is OnlinePhase.Signing or OnlinePhase.Installing or
                         OnlinePhase.GeneratingKey or OnlinePhase.RemovingOld or OnlinePhase.RemovingUnused;
                 // A resumed renewal's signing is named as resuming.
@@ -2659,7 +2658,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
                 // working yet, and null otherwise.
                 OnlineActivity.Add(new ActivityStep(
                     Localizer.L(activity),
-                    spinning ? Localizer.L("activity.waitingPin") : null,
+                    waitingForPin ? Localizer.L("activity.waitingPin") : null,
                     state));
             }
         }
@@ -3084,10 +3083,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
     {
         // Readiness and rekey come from the session rather than from the result. Only a change
         // from not-ready to ready, or from no rekey to rekey, sets up the deferred offers.
-        var keyGenerated = _online?.HasReadyCertificate == true;
-        if (keyGenerated && !_certificateReady)
+        var certificateReady = _online?.HasReadyCertificate == true;
+        if (certificateReady && !_certificateReady)
             _offerInstall = true;
-        IsCertificateReady = keyGenerated;
+        IsCertificateReady = certificateReady;
         var rekeyWaiting = _online?.HasPendingRekey == true;
         if (rekeyWaiting && !_rekeyPending)
             _rekeyDue = true;
@@ -3119,7 +3118,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IRenewalOpti
         OnlinePolling = result.KeepPolling;
         // Once the screen's own buttons are the thing to do, the message says
         // nothing new.
-        if ((keyGenerated && result.Kind == StatusKind.Success) ||
+        if ((certificateReady && result.Kind == StatusKind.Success) ||
             (rekeyWaiting && result.Kind == StatusKind.Info && !result.RekeyCancelled))
             ClearStatus();
         else
